@@ -40,12 +40,12 @@ namespace Gluttony.Raid
             heroSeen.Value=seen?1:0;
         }
         /// <summary>
-        /// The hero intro plays only on an unseen, unblocked save still escaping the village
-        /// without the club.
+        /// The hero intro plays only on an unseen, unblocked save still awakening at the start of
+        /// the opening, without the club.
         /// </summary>
         public static bool NeedsHeroIntro(bool seen,OpeningStage stage,bool hasClub,bool blocked)
         {
-            return !seen&&stage==OpeningStage.EscapingTheVillage&&!hasClub&&!blocked;
+            return !seen&&stage==OpeningStage.Awakening&&!hasClub&&!blocked;
         }
         public void BeginBoot()
         {

@@ -184,7 +184,7 @@ public sealed class RaidDungeonLayout {
     private void Connect(int a, int b) {
         // The midpoint is offset by -2..2 derived from the room indices, so fixed layouts bend the
         // same way every time.
-        var ca = Rooms[a], cb = Rooms[b]; var middle = new Vector2Int((ca.x + cb.x) / 2 + ((a + b) % 5 - 2), (ca.y + cb.y) / 2 + ((a * 3 + b) % 5 - 2));
+        Vector2Int ca = Rooms[a], cb = Rooms[b]; var middle = new Vector2Int((ca.x + cb.x) / 2 + ((a + b) % 5 - 2), (ca.y + cb.y) / 2 + ((a * 3 + b) % 5 - 2));
         CarveSegment(ca, middle); CarveSegment(middle, cb);
     }
     private void CarveSegment(Vector2Int start, Vector2Int target) {

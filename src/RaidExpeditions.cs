@@ -99,13 +99,13 @@ namespace Gluttony.Raid
             OfferRanks = new int[3];
             OfferWaveRanks = new int[3];
             OfferAttackRanks = new int[3];
-            // The third slot is Heroic only on every third cycle (offerCycle % 3 == 2), and Hard
+            // The third slot is Unbearable only on every third cycle (offerCycle % 3 == 2), and Hard
             // otherwise. The first two slots are always Easy and Medium.
             OfferDifficulties = new[]
             {
                 RaidDifficulty.Easy,
                 RaidDifficulty.Medium,
-                offerCycle % 3 == 2 ? RaidDifficulty.Heroic : RaidDifficulty.Hard
+                offerCycle % 3 == 2 ? RaidDifficulty.Unbearable : RaidDifficulty.Hard
             };
             for (int i = 0; i < 3; i++)
             {

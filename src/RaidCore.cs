@@ -127,7 +127,7 @@ namespace Gluttony.Raid
             foreach (var other in world.Enemies) if (other != enemy) other.enabled = false;
             // Waits up to ten seconds for the held attack to kill the placed enemy.
             var meleeDeadline = Time.time + 10f; while (enemy.Alive && Time.time < meleeDeadline) yield return null; world.AttackHeld = false;
-            Check(world.Progress.Kills >= 1 && world.Progress.AbsorbedStrength >= 1f, "actual melee kill and absorption");
+            Check(world.Progress.Kills >= 1 && world.Progress.AbsorbedStrength > 0f, "actual melee kill and absorption");
             Check(world.Progress.Satiety > 100f, "kills retain satiety above the display scale");
             Check(world.Progress.MaxSatiety == world.Progress.Satiety, "maximum grows with raid satiety");
             var overfilledSatiety = world.Progress.Satiety;

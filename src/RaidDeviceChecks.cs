@@ -12,7 +12,7 @@ public sealed class RaidDeviceChecks : MonoBehaviour {
     private bool failed;
     private float lowest = 100f;
     private int samples;
-    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)] private static void Install() { _ = Debug.isDebugBuild; }
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)] private static void Install() { if (RaidMobileChecks.Gameplay) new GameObject("Floor device verification").AddComponent<RaidDeviceChecks>(); }
     private void Check(bool condition, string message) { if (!condition) failed = true; Debug.Log((condition ? "RAID_DEVICE_PASS " : "RAID_DEVICE_FAIL ") + message); }
     /// <summary>
     /// Any sample outside -0.15..0.3 marks the whole run failed, even if the per-room check at the

@@ -70,4 +70,27 @@ namespace Gluttony.Raid
             Application.Quit(pass ? 0 : 2);
         }
     }
+    public sealed class RaidExpeditionDeviceChecks : MonoBehaviour
+    {
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Install()
+        {
+            // Like the visual check: only with its debug switch, after the scene loads.
+            if (!RaidMobileChecks.Expeditions) return;
+            Application.runInBackground = true;
+            new GameObject("Expedition verification").AddComponent<RaidExpeditionDeviceChecks>();
+        }
+        private IEnumerator Start()
+        {
+            yield return new WaitForSeconds(0.3f);
+            RaidPrototype world = FindFirstObjectByType<RaidPrototype>();
+            // The checks begin at home past the goddess, once the boot screens have closed.
+            while (world.CinematicVisible) yield return null;
+            while (world.Goddess.Visible) world.Goddess.Advance();
+            bool pass = true;
+            yield return RaidExpeditionChecks.Run(world, Application.persistentDataPath, (ok, label) => { pass &= ok; Debug.Log((ok ? "RAID_EXPEDITION_PASS " : "RAID_EXPEDITION_FAIL ") + label); });
+            Debug.Log(pass ? "RAID_EXPEDITION_ALL_PASS" : "RAID_EXPEDITION_ALL_FAIL");
+            Application.Quit(pass ? 0 : 2);
+        }
+    }
 }

@@ -71,7 +71,7 @@ namespace UnityEngine
             foreach (var go in gameObjects.Where(g => !g.destroyed && g.transform.parent == null).ToList()) DestroyNow(go);
             gameObjects.Clear(); components.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear();
             pendingLoad = null; ExitCode = null; frameCount = 0;
-            Time.Reset(); Input.Reset(); Physics.Invalidate();
+            Time.Reset(); Input.Reset(); GuiRecorder.Clear(); Physics.Invalidate();
         }
 
         /// <summary>Calls every [RuntimeInitializeOnLoadMethod] static method of the given load type in the assemblies.</summary>

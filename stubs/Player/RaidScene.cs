@@ -20,9 +20,9 @@ namespace Gluttony.Raid.Player
             UnityHost.SceneBuilder = () => Build();
             var game = typeof(RaidPrototype).Assembly;
             UnityHost.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad, game);
-            var world = Build();
+            UnityHost.LoadSceneNow();
             UnityHost.RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad, game);
-            return world;
+            return Object.FindAnyObjectByType<RaidPrototype>();
         }
     }
 }

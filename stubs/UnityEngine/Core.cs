@@ -144,7 +144,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool isEnabled = true;
-        internal bool liveState, started;
+        internal bool liveState, started, fromScene;
         public bool enabled { get => isEnabled; set { if (isEnabled == value) return; isEnabled = value; UnityHost.RefreshBehaviour(this); } }
         internal bool ActiveAndEnabled => isEnabled && !destroyed && gameObject.activeInHierarchy;
         internal virtual void EngineUpdate() { }

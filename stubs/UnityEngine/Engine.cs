@@ -90,7 +90,8 @@ namespace UnityEngine
             Time.Advance(FrameStep);
             Input.BeginFrame();
             Physics.Invalidate();
-            foreach (var b in Snapshot())
+            // Behaviours of the loaded scene start before those that scripts created, as at a scene load.
+            foreach (var b in Snapshot().OrderBy(b => b.fromScene ? 0 : 1))
                 if (b is MonoBehaviour m && !b.started && b.ActiveAndEnabled)
                 {
                     b.started = true;
@@ -134,9 +135,17 @@ namespace UnityEngine
         }
 
         internal static void Register(GameObject go) => gameObjects.Add(go);
+        /// <summary>Loads the scene: runs SceneBuilder, marking what it makes as the scene's objects.</summary>
+        public static void LoadSceneNow()
+        {
+            loadingScene = true;
+            try { SceneBuilder?.Invoke(); } finally { loadingScene = false; }
+        }
+        static bool loadingScene;
         internal static void Register(Component component)
         {
             components.Add(component);
+            if (component is Behaviour scene) scene.fromScene = loadingScene;
             if (component is Collider) Physics.Invalidate();
             if (component is Behaviour b)
             {
@@ -259,7 +268,7 @@ namespace UnityEngine
         static void ReloadScene()
         {
             foreach (var go in gameObjects.Where(g => !g.destroyed && g.transform.parent == null && !g.persistent).ToList()) DestroyNow(go);
-            SceneBuilder?.Invoke();
+            LoadSceneNow();
         }
     }
 

@@ -81,7 +81,7 @@ namespace Gluttony.Raid.Tests
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
             foreach (var s in switches) start.ArgumentList.Add(s);
-            start.Environment[Application.DataFolderSetting] = DataDir ?? Directory.CreateTempSubdirectory("raid-test-").FullName;
+            start.Environment[Application.DataFolderSetting] = Directory.CreateTempSubdirectory("raid-test-").FullName;
             start.Environment["RAID_HOST_MAP"] = Offline;
             using var process = Process.Start(start);
             process.StandardInput.Write(input); process.StandardInput.Close();

@@ -103,6 +103,8 @@ namespace UnityEngine
             foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.started && m.messages.LateUpdate != null && b.ActiveAndEnabled) Guard(m.messages.LateUpdate);
             GUI.BeginFrame();
             foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.messages.OnGUI != null && b.ActiveAndEnabled) { GUI.BeginBehaviour(); Guard(m.messages.OnGUI); }
+            // As in Unity, the event pass that handled a click is followed by a repaint pass, so the frame shows its result.
+            if (GuiRecorder.Clicked) { GUI.BeginFrame(); foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.messages.OnGUI != null && b.ActiveAndEnabled) { GUI.BeginBehaviour(); Guard(m.messages.OnGUI); } }
             GUI.EndFrame();
             ResumeCoroutines(true);
             FlushDestroyQueue();

@@ -53,6 +53,7 @@ namespace UnityEngine
         static string pendingText;
         static Rect pendingRect;
         static bool hasPending, pendingArmed;
+        internal static bool Clicked { get; private set; }
 
         public static IReadOnlyList<GuiRecord> LastFrame => last;
 
@@ -86,7 +87,7 @@ namespace UnityEngine
 
         internal static void Clear() { current = new List<GuiRecord>(); last = Array.Empty<GuiRecord>(); hasPending = false; pendingArmed = false; pendingText = null; }
 
-        internal static void BeginFrame() { current = new List<GuiRecord>(); if (hasPending) pendingArmed = true; }
+        internal static void BeginFrame() { current = new List<GuiRecord>(); Clicked = false; if (hasPending) pendingArmed = true; }
 
         internal static void EndFrame()
         {
@@ -102,7 +103,7 @@ namespace UnityEngine
             if (kind != "button" || !enabled || !hasPending || !pendingArmed || text != pendingText) return false;
             if (MathF.Abs(screen.x - pendingRect.x) > 0.5f || MathF.Abs(screen.y - pendingRect.y) > 0.5f ||
                 MathF.Abs(screen.width - pendingRect.width) > 0.5f || MathF.Abs(screen.height - pendingRect.height) > 0.5f) return false;
-            hasPending = false; pendingArmed = false; pendingText = null;
+            hasPending = false; pendingArmed = false; pendingText = null; Clicked = true;
             return true;
         }
     }

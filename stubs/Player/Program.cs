@@ -38,14 +38,14 @@ namespace Gluttony.Raid.Player
                 case "down": case "up": case "press":
                     if (!Enum.TryParse<KeyCode>(rest, true, out var key) || !Enum.IsDefined(key)) { Console.WriteLine("unknown key: " + rest); break; }
                     if (command == "down") UnityHost.KeyDown(key); else if (command == "up") UnityHost.KeyUp(key); else UnityHost.Press(key);
-                    Settle();
+                    UnityHost.Frame();
                     break;
                 case "click":
-                    if (GuiRecorder.Click(rest)) Settle(); else Console.WriteLine("no enabled button with text: " + rest);
+                    if (GuiRecorder.Click(rest)) UnityHost.Frame(); else Console.WriteLine("no enabled button with text: " + rest);
                     break;
                 case "tap":
                     var xy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) { UnityHost.Tap(x, y); Settle(); }
+                    if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) { UnityHost.Tap(x, y); UnityHost.Frame(); }
                     else Console.WriteLine("tap needs X Y, e.g. tap 720 400");
                     break;
                 case "screen": Console.Write(Screen()); break;
@@ -53,9 +53,6 @@ namespace Gluttony.Raid.Player
             }
             return true;
         }
-
-        /// <summary>One frame takes the input; a second draws what it changed, as the next `screen` shows.</summary>
-        static void Settle() { UnityHost.Frame(); UnityHost.Frame(); }
 
         /// <summary>Everything the last frame drew as text, and the hero camera's position.</summary>
         public static string Screen()

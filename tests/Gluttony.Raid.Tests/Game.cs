@@ -17,12 +17,12 @@ namespace Gluttony.Raid.Tests
         public const string Offline = "downloads.example=http://127.0.0.1:1";
         public static string DataDir { get; private set; }
 
-        /// <summary>Starts the player's scene with a new save folder (or the last one, to resume).</summary>
-        public static RaidPrototype Start(bool resume = false)
+        /// <summary>Starts the player's scene with a new save folder (or the last one, to resume); hosts is the RAID_HOST_MAP setting.</summary>
+        public static RaidPrototype Start(bool resume = false, string hosts = Offline)
         {
             if (!resume || DataDir == null) DataDir = Directory.CreateTempSubdirectory("raid-test-").FullName;
             Environment.SetEnvironmentVariable(Application.DataFolderSetting, DataDir);
-            Environment.SetEnvironmentVariable("RAID_HOST_MAP", Offline);
+            Environment.SetEnvironmentVariable("RAID_HOST_MAP", hosts);
             var world = RaidScene.Start();
             UnityHost.Frame();
             return world;

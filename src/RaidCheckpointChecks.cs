@@ -20,8 +20,6 @@ namespace Gluttony.Raid
         {
             // Must survive the scene reload below to compare state before and after.
             DontDestroyOnLoad(gameObject);
-            // Waits one frame so the scene's world object has started before it is looked up.
-            yield return null;
             RaidPrototype world=FindFirstObjectByType<RaidPrototype>();
             while(world.CinematicVisible)yield return null;
             // The test expects to begin at home, where saving is allowed, and records that

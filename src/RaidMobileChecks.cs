@@ -84,8 +84,8 @@ namespace Gluttony.Raid
         {
             yield return new WaitForSeconds(0.3f);
             RaidPrototype world = FindFirstObjectByType<RaidPrototype>();
-            // The checks begin at home past the goddess, once the boot screens have closed.
-            while (world.CinematicVisible) yield return null;
+            // The checks begin at home past the goddess: a restored home save, or the opening played to its end.
+            while (world.CinematicVisible || !world.Opening.AtHome) yield return null;
             while (world.Goddess.Visible) world.Goddess.Advance();
             bool pass = true;
             yield return RaidExpeditionChecks.Run(world, Application.persistentDataPath, (ok, label) => { pass &= ok; Debug.Log((ok ? "RAID_EXPEDITION_PASS " : "RAID_EXPEDITION_FAIL ") + label); });

@@ -102,10 +102,9 @@ namespace UnityEngine
             ResumeCoroutines(false);
             foreach (var b in Snapshot()) if (!(b is MonoBehaviour) && b.ActiveAndEnabled) Guard(b.EngineUpdate);
             foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.started && m.messages.LateUpdate != null && b.ActiveAndEnabled) Guard(m.messages.LateUpdate);
-            GUI.BeginFrame();
-            foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.messages.OnGUI != null && b.ActiveAndEnabled) { GUI.BeginBehaviour(); Guard(m.messages.OnGUI); }
+            GuiPass();
             // As in Unity, the event pass that handled a click is followed by a repaint pass, so the frame shows its result.
-            if (GuiRecorder.Clicked) { GUI.BeginFrame(); foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.messages.OnGUI != null && b.ActiveAndEnabled) { GUI.BeginBehaviour(); Guard(m.messages.OnGUI); } }
+            if (GuiRecorder.Clicked) GuiPass();
             GUI.EndFrame();
             ResumeCoroutines(true);
             FlushDestroyQueue();
@@ -114,6 +113,12 @@ namespace UnityEngine
             behaviours.RemoveAll(b => b.destroyed); components.RemoveAll(c => c.destroyed); gameObjects.RemoveAll(g => g.destroyed);
             coroutines.RemoveAll(c => c.finished);
             frameCount++;
+        }
+
+        static void GuiPass()
+        {
+            GUI.BeginFrame();
+            foreach (var b in Snapshot()) if (b is MonoBehaviour m && m.messages.OnGUI != null && b.ActiveAndEnabled) { GUI.BeginBehaviour(); Guard(m.messages.OnGUI); }
         }
 
         /// <summary>Runs frames for the given seconds of game time, or until the game quits.</summary>

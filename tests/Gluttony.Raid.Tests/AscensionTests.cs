@@ -37,17 +37,10 @@ namespace Gluttony.Raid.Tests
             Assert.True(world.Progress.IsGhoul && world.Opening.AtHome && !world.ControlsLocked);
         }
 
-        internal static RaidPrototype HomeAfterGoddess()
-        {
-            var world = Game.ReachHome();
-            PressUntil(() => !world.Goddess.Visible);
-            return world;
-        }
-
         [Fact]
         public void TrialAtTenMakesAGhoulWithDashAndRingAndTrialAtTwentyFiveChoosesAForm()
         {
-            var world = HomeAfterGoddess();
+            var world = Game.ReachHomeAfterGoddess();
             world.Progress.Absorb(world.Progress.ExperienceToLevel(10), 0, 0f, 0, 0);
             float strength = world.Progress.Strength;
             StartTrial(world);

@@ -75,6 +75,25 @@ namespace Gluttony.Raid.Tests
             return world;
         }
 
+        /// <summary>Home after the opening with the goddess heard out, Enter through her pages.</summary>
+        public static RaidPrototype ReachHomeAfterGoddess()
+        {
+            var world = ReachHome();
+            for (int press = 0; press < 40 && world.Goddess.Visible; press++) Press(KeyCode.Return);
+            Assert.False(world.Goddess.Visible);
+            return world;
+        }
+
+        /// <summary>At the campfire: E, then the first card's «Начать вылазку»; the raid's enemies then stand still.</summary>
+        public static void EnterFirstOffer(RaidPrototype world)
+        {
+            world.TeleportHero(world.Home.Campfire + Vector3.back * 3f);
+            Press(KeyCode.E); Frame();
+            Click("Начать вылазку");
+            Assert.True(world.Expeditions.InRaid);
+            foreach (var enemy in world.Enemies) enemy.enabled = false;
+        }
+
         /// <summary>Runs the console player as its own process with typed input and switches; returns its exit code and output.</summary>
         public static (int code, string output) Player(string input, params string[] switches)
         {

@@ -6,25 +6,15 @@ namespace Gluttony.Raid.Tests
 {
     public class GearTests
     {
-        /// <summary>At the campfire, E and the first card's «Начать вылазку»; the raid's enemies then stand still.</summary>
-        static void EnterRaid(RaidPrototype world)
-        {
-            world.TeleportHero(world.Home.Campfire + Vector3.back * 3f);
-            Game.Press(KeyCode.E);
-            Game.Click("Начать вылазку");
-            Assert.True(world.Expeditions.InRaid);
-            foreach (var enemy in world.Enemies) enemy.enabled = false;
-        }
-
         static RaidGearItem Worn(RaidPrototype world) => Enumerable.Range(0, 6).Select(slot => world.Inventory.Equipped((RaidGearSlot)slot)).SingleOrDefault(item => item != null);
         static int Pieces(RaidPrototype world) => world.Hero.GetComponentsInChildren<MeshRenderer>().Length;
 
         [Fact]
         public void GhoulTakesBossChestLootAndWearsItAtHome()
         {
-            var world = AscensionTests.HomeAfterGoddess();
+            var world = Game.ReachHomeAfterGoddess();
             AscensionTests.BecomeGhoul(world);
-            EnterRaid(world);
+            Game.EnterFirstOffer(world);
             world.Boss.Hit(1e8f, false);
             Assert.True(world.Inventory.ChestUnlocked && !world.Opening.AtHome);
             world.TeleportHero(world.Inventory.FirstCachePosition.Value + Vector3.back);
@@ -51,9 +41,9 @@ namespace Gluttony.Raid.Tests
         [Fact]
         public void BossChestAndLootOnlyForAGhoulOnceTheBossIsDead()
         {
-            var world = AscensionTests.HomeAfterGoddess();
+            var world = Game.ReachHomeAfterGoddess();
             var inventory = world.Inventory;
-            EnterRaid(world);
+            Game.EnterFirstOffer(world);
             Assert.True(inventory.CacheCount == 0 && !inventory.Unlocked && !inventory.Open() && !inventory.Add(new RaidGearItem(RaidGearSlot.Ring, 1)));
             world.Boss.Hit(1e8f, false);
             Assert.True(world.Opening.AtHome && !inventory.ChestUnlocked);
@@ -61,7 +51,7 @@ namespace Gluttony.Raid.Tests
             Assert.False(inventory.Visible);
 
             AscensionTests.BecomeGhoul(world);
-            EnterRaid(world);
+            Game.EnterFirstOffer(world);
             Assert.True(inventory.CacheCount == 1 && !inventory.ChestUnlocked);
             world.TeleportHero(inventory.FirstCachePosition.Value + Vector3.back);
             Game.Press(KeyCode.E);
@@ -72,7 +62,7 @@ namespace Gluttony.Raid.Tests
             world.TeleportHero(inventory.FirstCachePosition.Value + Vector3.back);
             Assert.True(inventory.CollectNearby() && inventory.ClaimLoot() && !inventory.ClaimLoot() && inventory.ItemCount == 1 && world.Opening.AtHome);
 
-            EnterRaid(world);
+            Game.EnterFirstOffer(world);
             Assert.False(inventory.Equip(0));
             Assert.True(world.Opening.Interact() && world.Opening.AtHome && inventory.CacheCount == 0);
         }

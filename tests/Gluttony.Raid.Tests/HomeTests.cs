@@ -6,13 +6,6 @@ namespace Gluttony.Raid.Tests
 {
     public class HomeTests
     {
-        /// <summary>Pages the goddess's first speech with Enter, reading each page before the next.</summary>
-        internal static void HearGoddess(RaidPrototype world)
-        {
-            for (int press = 0; press < 40 && world.Goddess.Visible; press++) Game.Press(KeyCode.Return);
-            Assert.False(world.Goddess.Visible);
-        }
-
         [Fact]
         public void GoddessSpeaksOnFirstArrivalAndAcceptingSetsTheLimitAndFreesTheCampfire()
         {
@@ -41,7 +34,7 @@ namespace Gluttony.Raid.Tests
         [Fact]
         public void CampfireOffersThreeAssessedCardsAndTheSkillsMenuTakesFourActivesAndPoison()
         {
-            var world = Game.ReachHome(); HearGoddess(world);
+            var world = Game.ReachHomeAfterGoddess();
             world.TeleportHero(world.Home.Campfire + Vector3.back * 3f);
             Game.Press(KeyCode.E); Game.Frame();
             var x = world.Expeditions; int level = world.Progress.Level;

@@ -9,19 +9,9 @@ namespace Gluttony.Raid.Tests
         /// <summary>A fresh game home after the opening, the goddess heard, the hero by the campfire.</summary>
         static RaidPrototype AtCampfire()
         {
-            var world = Game.ReachHome(); HomeTests.HearGoddess(world);
+            var world = Game.ReachHomeAfterGoddess();
             world.TeleportHero(world.Home.Campfire + Vector3.back * 3f); Game.Frame();
             return world;
-        }
-
-        /// <summary>Opens the campfire with E and clicks the first card's «Начать вылазку».</summary>
-        static void StartFirstOffer(RaidPrototype world)
-        {
-            world.TeleportHero(world.Home.Campfire + Vector3.back * 3f);
-            Game.Press(KeyCode.E); Game.Frame();
-            Game.Click("Начать вылазку");
-            Assert.True(world.Expeditions.InRaid);
-            foreach (var enemy in world.Enemies) enemy.enabled = false;
         }
 
         [Fact]
@@ -29,7 +19,7 @@ namespace Gluttony.Raid.Tests
         {
             var world = AtCampfire(); var x = world.Expeditions;
             var offer = x.Offers[0]; int rank = x.OfferRanks[0], level = world.Progress.Level;
-            StartFirstOffer(world);
+            Game.EnterFirstOffer(world);
             Assert.True(!world.Opening.AtHome && x.Current == offer && x.CurrentLevel == level - 1 && world.Enemies.Count == 31 && world.Boss.Location == offer);
             Assert.True(world.Enemies.Where(e => !e.IsBoss).All(e => Mathf.Abs(e.MaximumHealth - x.Balance.MobHealth * (e.Veteran ? 1.4f : 1f)) < .01f));
             Assert.True(world.Dungeon.FindPath(world.Dungeon.Start, world.Dungeon.BossRoomCenter).Count > 20);
@@ -39,7 +29,7 @@ namespace Gluttony.Raid.Tests
             Game.Press(KeyCode.E);                                                                             // retreat at the entrance
             Assert.True(world.Opening.AtHome && !x.InRaid && x.Offers[0] == offer && x.OfferRanks[0] == rank);
 
-            StartFirstOffer(world);
+            Game.EnterFirstOffer(world);
             float owned = world.Progress.SkillPower(offer.Talent), bossSkill = world.Boss.SkillPower;
             world.Boss.Hit(1e9f, false); Game.Frame();
             Assert.True(world.Opening.AtHome && !x.InRaid && world.Progress.SkillPower(offer.Talent) == Mathf.Max(owned, bossSkill) && bossSkill > 0f);
@@ -108,7 +98,7 @@ namespace Gluttony.Raid.Tests
         {
             var world = AtCampfire();
             world.Progress.Absorb(world.Progress.ExperienceToLevel(7), 0, 0f);
-            StartFirstOffer(world);
+            Game.EnterFirstOffer(world);
             Assert.True(world.ElfRescue.CagePresent && !world.ElfRescue.DoorOpen && !world.Settlement.Unlocked);
             world.Boss.Hit(1e9f, false); Game.Frame();
             Assert.True(world.ElfRescue.Visible && world.ElfRescue.DoorOpen && !world.Opening.AtHome && world.ControlsLocked);

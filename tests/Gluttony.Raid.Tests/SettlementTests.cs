@@ -18,7 +18,7 @@ namespace Gluttony.Raid.Tests
         /// <summary>Home after the opening with the goddess heard and the elf rescued from a level 7 raid: the first resident.</summary>
         static RaidPrototype HomeWithElf()
         {
-            var world = AscensionTests.HomeAfterGoddess();
+            var world = Game.ReachHomeAfterGoddess();
             world.Progress.Absorb(world.Progress.ExperienceToLevel(7), 0, 0f, 0, 0);
             Assert.True(world.Expeditions.Begin(world.Expeditions.Offers[0].Id));
             foreach (var enemy in world.Enemies) enemy.enabled = false;

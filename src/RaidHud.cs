@@ -120,7 +120,7 @@ namespace Gluttony.Raid
                 if (GUI.Button(new Rect(1070, 690, 160, 70), "Рывок", button)) World.DodgeRequested = true;
                 Bar(1070, 762, 160, 8, World.DodgeReady, new Color(.4f, .8f, .9f), null);
             }
-            if (World.Progress.HasWardenShockwave)
+            if (World.Progress.IsActiveSelected(RaidTalent.WardenShockwave))
             {
                 if (GUI.Button(new Rect(1070, 590, 160, 70), "Волна", button)) World.SkillRequested = true;
                 if (World.SkillCooldown > 0) GUI.Label(new Rect(1060, 662, 180, 22), "откат " + World.SkillCooldown.ToString("0.0") + " с", small);

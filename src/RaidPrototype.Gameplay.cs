@@ -777,7 +777,7 @@ namespace Gluttony.Raid
                 + (Progress.SatietyActive ? " · +" + enemy.FoodReward + " сытости" : "") + levelText);
             if (!Progress.HasGluttony) Notify("+1 опыт"
                 + (Opening != null && !Opening.HasChosenWeapon ? " · Скелетов побеждено: "
-                + Progress.Kills + " / 25" : "") + levelText);
+                + Mathf.Min(RaidProgress.ExperienceRequiredAt(1), Progress.Kills) + " / " + RaidProgress.ExperienceRequiredAt(1) : "") + levelText);
             if (enemy.IsBoss && enemy.Location != null)
             {
                 float beforePower = Progress.SkillPower(enemy.Location.Talent);

@@ -42,6 +42,7 @@ namespace Gluttony.Raid.Tests
             int kills = world.Progress.Kills;
             Assert.Equal(kills, world.Progress.Experience);
             Assert.True(Game.Shows("Победите скелетов: " + kills + " / 15."), Gluttony.Raid.Player.Program.Screen());
+            Assert.True(Game.Shows("Скелетов побеждено: " + kills + " / 15"), Gluttony.Raid.Player.Program.Screen());
 
             Game.Hunt(world, () => world.Progress.Level >= 2); Game.Frame();
             Assert.Equal(15, world.Progress.Kills);

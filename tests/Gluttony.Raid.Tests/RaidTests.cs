@@ -34,6 +34,15 @@ namespace Gluttony.Raid.Tests
             world.Boss.Hit(1e9f, false); Game.Frame();
             Assert.True(world.Opening.AtHome && !x.InRaid && world.Progress.SkillPower(offer.Talent) == Mathf.Max(owned, bossSkill) && bossSkill > 0f);
             Assert.Equal(RaidLocation.All[offer.Id + 1], x.Offers[0]);                                          // offers rotate after a victory
+
+            Assert.True(world.Progress.HasWardenShockwave && !world.Progress.IsActiveSelected(RaidTalent.WardenShockwave));   // learned in the raid, not in the loadout
+            Game.EnterFirstOffer(world);
+            Assert.False(Game.Shows("Волна"), Gluttony.Raid.Player.Program.Screen());
+            Game.Press(KeyCode.E);
+            Assert.True(world.Progress.SelectActive(RaidTalent.WardenShockwave, true));
+            Game.EnterFirstOffer(world);
+            Game.Click("Волна"); Game.Frame();
+            Assert.True(world.SkillCooldown > 0f);
         }
 
         [Fact]

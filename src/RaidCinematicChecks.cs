@@ -64,14 +64,15 @@ namespace Gluttony.Raid
                 }
                 yield return null;
             }
-            // Requires the studio logo and a seen hero intro, no playback failure, no block, and
-            // the cinematic closed.
-            pass&=logo&&hero==(phase!=3)&&world.Cinematics.HeroIntroSeen
+            // Requires the studio logo, the hero intro shown except on the relaunch (which restores
+            // it as seen), no playback failure, no block, and the cinematic closed.
+            pass&=logo&&hero==(phase!=2)&&world.Cinematics.HeroIntroSeen
                 &&!world.Cinematics.PlaybackFailed&&!world.Security.Blocked
                 &&!world.CinematicVisible;
             world.Security.Save();
-            // Outside phase 3 the save is expected to be refused at this point.
-            pass&=(phase==3?world.Security.CanSaveNow:!world.Security.CanSaveNow);
+            // The relaunch restores the home checkpoint, where saving is allowed; the initial launch
+            // is expected to have the save refused at this point.
+            pass&=(phase==2?world.Security.CanSaveNow:!world.Security.CanSaveNow);
             Debug.Log((pass?"CINEMATIC_RUNTIME_PASS ":"CINEMATIC_RUNTIME_FAIL ")+
                 "phase="+phase+" logo="+logo+" hero="+hero+" saved_seen="+
                 world.Cinematics.HeroIntroSeen);

@@ -22,10 +22,10 @@ public sealed class RaidEnemy : MonoBehaviour
         public float AttackPoisonPower => IsBoss && Location?.Id == 1 ? RaidSkills.PoisonPower(AttackRank) : 0;
         public bool Poisoned => poisonRemaining > 0 && Alive;
         /// <summary>
-        /// A new poison starts its first hit one second out. Reapplying resets the duration to 4
-        /// seconds but keeps the current tick phase and the stronger of the two damage rates.
+        /// A new poison starts its first hit one second out at its own rate. Reapplying resets the
+        /// duration to 4 seconds but keeps the current tick phase and the stronger of the two damage rates.
         /// </summary>
-        public bool ApplyPoison(float damagePerSecond) { if (!Alive || !Available || damagePerSecond <= 0) return false; if (!Poisoned) poisonTick = 1; poisonRemaining = 4; poisonDamage = Mathf.Max(poisonDamage, damagePerSecond); return true; }
+        public bool ApplyPoison(float damagePerSecond) { if (!Alive || !Available || damagePerSecond <= 0) return false; if (!Poisoned) { poisonTick = 1; poisonDamage = 0; } poisonRemaining = 4; poisonDamage = Mathf.Max(poisonDamage, damagePerSecond); return true; }
         /// <summary>
         /// Only whole seconds of poison deal damage, and time past the remaining duration is
         /// clamped off, so a 4-second poison at 5 per second lands four hits of 5. The tick counter

@@ -62,11 +62,13 @@ namespace Gluttony.Raid
         private static void Ear(Transform parent, int side, Material skin)
         {
             // A four-vertex tetrahedron; side is -1 or 1 and mirrors every X coordinate, and the
-            // triangle list covers all four faces so the ear is closed.
+            // triangle list covers all four faces so the ear is closed. Mirroring flips the winding,
+            // so side -1 takes the triangles reversed to keep its faces outward.
             var ear = new Mesh { name = "Заострённое ухо", vertices = new[]
             {
                 new Vector3(side * .17f,1.64f,.24f), new Vector3(side*.35f,1.82f,.14f), new Vector3(side*.20f,1.78f,.20f), new Vector3(side*.19f,1.70f,.12f)
             }, triangles = new[] { 0, 1, 2, 0, 3, 1, 1, 3, 2, 0, 2, 3 } };
+            if (side < 0) { var faces = ear.triangles; System.Array.Reverse(faces); ear.triangles = faces; }
             ear.RecalculateNormals();
             MeshPart("Ухо гуля", parent, ear, skin);
         }

@@ -106,8 +106,8 @@ namespace Gluttony.Raid
             Piece("Угли", crownMesh, p+Vector3.up*.04f, new Vector3(1.45f,.08f,1.45f), ash);
             for(int i=0;i<12;i++){float a=i*Mathf.PI/6; Piece("Камень очага", crownMesh, p+new Vector3(Mathf.Cos(a)*1.25f,.16f,Mathf.Sin(a)*1.25f), new Vector3(.38f,.27f,.32f), rock);}
             // Three logs rotated 60° apart around Y and laid flat by the 90° X rotation form a
-            // star over the fire.
-            for(int i=0;i<3;i++){var lg=Piece("Полено", trunkMesh, p+new Vector3(0,.22f,-.8f), new Vector3(.27f,1.65f,.27f), log); lg.transform.localRotation=Quaternion.Euler(90f,i*60,0);}            
+            // star over the fire; each log's base offset turns with it, so all cross the centre.
+            for(int i=0;i<3;i++){var lg=Piece("Полено", trunkMesh, p+new Vector3(-.8f*Mathf.Sin(i*Mathf.PI/3),.22f,-.8f*Mathf.Cos(i*Mathf.PI/3)), new Vector3(.27f,1.65f,.27f), log); lg.transform.localRotation=Quaternion.Euler(90f,i*60,0);}            
             var fireA=Surface("Оранжевое пламя", new Color(1,.27f,.025f),true); var fireB=Surface("Сердце пламени", new Color(1,.77f,.19f),true);
             // Flames skip merging (last argument false) because Update rescales them each frame;
             // merged pieces could not move.

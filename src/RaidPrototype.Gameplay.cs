@@ -346,17 +346,17 @@ namespace Gluttony.Raid
             // health 50 gives 70; a lower maximum takes health down by the difference, and the
             // result never goes above the new maximum.
             Health = Mathf.Min(Progress.MaxHealth, Health + Progress.MaxHealth - beforeMaxHealth);
+            // The previous alternate weapon is destroyed first, so only one is ever attached.
+            if (alternateWeapon != null) Destroy(alternateWeapon.gameObject);
             // Returns early for the sword; any other id is built as an axe or, otherwise, a spear.
             if (id == "sword") { EquipSword(); return; }
             HideWeapons();
-            // The previous alternate weapon is destroyed first, so only one is ever attached.
-            if (alternateWeapon != null) Destroy(alternateWeapon.gameObject);
             alternateWeapon = new GameObject(id == "axe" ? "Топор героя" : "Копьё героя").transform;
             // It takes the club's parent and position, so it swings and moves like the club.
             alternateWeapon.SetParent(heldClub.parent, false);
             alternateWeapon.localPosition = heldClub.localPosition;
-            var m = new Material(SurfaceShader) { color = new Color(.6f, .65f, .7f) };
-            var wood = new Material(SurfaceShader) { color = new Color(.3f, .2f, .1f) };
+            var m = new Material(SurfaceShader != null ? SurfaceShader : Shader.Find("Standard")) { color = new Color(.6f, .65f, .7f) };
+            var wood = new Material(SurfaceShader != null ? SurfaceShader : Shader.Find("Standard")) { color = new Color(.3f, .2f, .1f) };
             Shape("Древко", PrimitiveType.Cylinder, alternateWeapon, new Vector3(0, 0, .45f),
                 new Vector3(.1f, id == "axe" ? .6f : 1.1f, .1f), wood).transform.localRotation = Quaternion.Euler(90, 0, 0);
             Shape(id == "axe" ? "Лезвие" : "Наконечник", PrimitiveType.Cube, alternateWeapon,

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Gluttony.Raid.Tests
@@ -10,6 +11,17 @@ namespace Gluttony.Raid.Tests
             var (code, output) = Game.Player("", "-raid-smoke-test");
             Assert.Contains("RAID_RUNTIME_ALL_PASS", output);
             Assert.DoesNotContain("RAID_RUNTIME_FAIL", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void CinematicRelaunchCheckPassesWithTheIntroSeenAndSavedAtHome()
+        {
+            var world = Game.ReachHome();
+            world.Security.Save();
+            Directory.CreateDirectory("Artifacts");
+            var (code, output) = Game.Player(Game.DataDir, "wait 4\nclick Продолжить игру\n", new[] { "-cinematic-check-reload" });
+            Assert.Contains("CINEMATIC_RUNTIME_PASS phase=2", output);
             Assert.Equal(0, code);
         }
     }

@@ -94,13 +94,14 @@ namespace Gluttony.Raid.Tests
             foreach (var enemy in world.Enemies) enemy.enabled = false;
         }
 
-        /// <summary>Runs the console player as its own process with typed input and switches; returns its exit code and output.</summary>
-        public static (int code, string output) Player(string input, params string[] switches)
+        /// <summary>Runs the console player as its own process with typed input and switches, in a new save folder or the given one; returns its exit code and output.</summary>
+        public static (int code, string output) Player(string input, params string[] switches) => Player(null, input, switches);
+        public static (int code, string output) Player(string dataDir, string input, string[] switches)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
             foreach (var s in switches) start.ArgumentList.Add(s);
-            start.Environment[Application.DataFolderSetting] = Directory.CreateTempSubdirectory("raid-test-").FullName;
+            start.Environment[Application.DataFolderSetting] = dataDir ?? Directory.CreateTempSubdirectory("raid-test-").FullName;
             start.Environment["RAID_HOST_MAP"] = Offline;
             using var process = Process.Start(start);
             process.StandardInput.Write(input); process.StandardInput.Close();

@@ -145,6 +145,8 @@ namespace Gluttony.Raid.Tests
             Assert.True(world.Boss.Alive && world.Health == 0 && !opening.AtHome);
             Game.Run(4f);
             Assert.True(world.PermanentlyDead && Game.Shows("Начать заново"));
+            world.EquipWeapon("sword"); Game.Frame();
+            Assert.DoesNotContain(world.Hero.GetComponentsInChildren<Transform>(), part => part.name == "Топор героя");
         }
 
         [Fact]

@@ -355,8 +355,9 @@ namespace Gluttony.Raid
             // It takes the club's parent and position, so it swings and moves like the club.
             alternateWeapon.SetParent(heldClub.parent, false);
             alternateWeapon.localPosition = heldClub.localPosition;
-            var m = new Material(SurfaceShader != null ? SurfaceShader : Shader.Find("Standard")) { color = new Color(.6f, .65f, .7f) };
-            var wood = new Material(SurfaceShader != null ? SurfaceShader : Shader.Find("Standard")) { color = new Color(.3f, .2f, .1f) };
+            var shader = SurfaceShader != null ? SurfaceShader : Shader.Find("Standard");
+            var m = new Material(shader) { color = new Color(.6f, .65f, .7f) };
+            var wood = new Material(shader) { color = new Color(.3f, .2f, .1f) };
             Shape("Древко", PrimitiveType.Cylinder, alternateWeapon, new Vector3(0, 0, .45f),
                 new Vector3(.1f, id == "axe" ? .6f : 1.1f, .1f), wood).transform.localRotation = Quaternion.Euler(90, 0, 0);
             Shape(id == "axe" ? "Лезвие" : "Наконечник", PrimitiveType.Cube, alternateWeapon,

@@ -24,14 +24,14 @@ public sealed class RaidDeviceChecks : MonoBehaviour {
         yield return new WaitForSeconds(1f);
         var world = FindAnyObjectByType<RaidPrototype>();
         if (world == null) { Check(false, "world missing"); yield break; }
+        var floorObject = GameObject.Find("Основание подземелья"); var floorCollider = floorObject == null ? null : floorObject.GetComponent<BoxCollider>();
+        Check(floorCollider != null, "explicit floor collider exists");
+        if (floorCollider == null) yield break;
         // The HUD and enemies are switched off so nothing else moves or hurts the hero while it is
         // sampled. They are switched back on at the end.
         var hud = world.GetComponent<RaidHud>(); hud.enabled = false;
         foreach (var enemy in world.Enemies) enemy.enabled = false;
         var controller = world.Hero.GetComponent<CharacterController>();
-        var floorObject = GameObject.Find("Основание подземелья"); var floorCollider = floorObject == null ? null : floorObject.GetComponent<BoxCollider>();
-        Check(floorCollider != null, "explicit floor collider exists");
-        if (floorCollider == null) yield break;
         for (int room = 0; room < world.Dungeon.Rooms.Count; room++) {
             var cell = world.Dungeon.Rooms[room]; var point = world.Dungeon.ToWorld(cell);
             // The ray starts 3 units above the floor and is 4 long, so it reaches 1 unit below the

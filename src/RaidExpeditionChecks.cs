@@ -281,7 +281,7 @@ namespace Gluttony.Raid
             yield return new WaitForSeconds(0.1f);
             // Partial reveal means the visible text is non-empty and shorter than the full thanks
             // line.
-            check(world.ElfRescue.VisibleSpeech.Length > 0 && world.ElfRescue.VisibleSpeech.Length < "Спасибо, что освободил меня! Я пойду с тобой. В твоём поселении я смогу начать новую жизнь.".Length, "elf dialogue reveals progressively");
+            check(world.ElfRescue.VisibleSpeech.Length > 0 && world.ElfRescue.VisibleSpeech.Length < RaidElfRescue.Thanks.Length, "elf dialogue reveals progressively");
             world.TogglePause();
             string pausedSpeech = world.ElfRescue.VisibleSpeech;
             // A real-time wait keeps the check independent of scaled time while paused. The text

@@ -344,7 +344,7 @@ namespace Gluttony.Raid
                 }
                 // Rooms 0 and 10 get no regular enemies. Every other room gets three, and the
                 // third one (j == 2) is initialized with a different flag from the first two.
-                if (i == 0 || i == 10) continue;
+                if (i == 0 || i == RaidDungeonLayout.BossRoomIndex) continue;
                 for (int j = 0; j < 3; j++)
                 {
                     RaidEnemy enemy = new GameObject("Противник").AddComponent<RaidEnemy>();
@@ -682,7 +682,7 @@ namespace Gluttony.Raid
                 GUI.Label(new Rect(755, 140, 460, 65), "ПЕРСТЕНЬ КОРОЛЯ", heading);
                 GUI.Label(new Rect(755, 215, 460, 60), "Получен уникальный предмет", body);
                 GUIStyle inscription = new GUIStyle(body) { fontSize = 30 };
-                GUI.Label(new Rect(755, 320, 460, 190), "Надпись на кольце:\nТвоя власть неоспорима.", inscription);
+                GUI.Label(new Rect(755, 320, 460, 190), RaidProgress.KingsRingInscription, inscription);
                 if (GUI.Button(new Rect(790, 595, 365, 60), "Продолжить", button))
                     CloseKingsRingScene();
                 GUI.matrix = oldMatrix;
@@ -764,7 +764,7 @@ namespace Gluttony.Raid
                 bool previous = GUI.enabled;
                 // Selecting is allowed only for learned skills while fewer than 4 are active.
                 // Removing a selected skill is always allowed.
-                GUI.enabled = previous && learned && (selected || world.Progress.ActiveSkillCount < 4);
+                GUI.enabled = previous && learned && (selected || world.Progress.ActiveSkillCount < RaidSkills.ActiveLimit);
                 if (GUI.Button(new Rect(745, y, 135, 43), selected ? "Убрать" : "Выбрать", button))
                     world.Progress.SelectActive(talent, !selected);
                 GUI.enabled = previous;

@@ -34,12 +34,12 @@ namespace Gluttony.Raid
         private readonly RaidProtectedInt protectedHasKingsRing = new RaidProtectedInt(0);
         private readonly RaidProtectedInt advancedForm = new RaidProtectedInt(0);
 
-        private readonly RaidProtectedFloat[] skillPowers = new RaidProtectedFloat[11];
-        private readonly RaidProtectedFloat[] nextSkillChances = new RaidProtectedFloat[11];
-        private readonly RaidProtectedInt[] skillWins = new RaidProtectedInt[11];
-        private readonly RaidProtectedInt[] skillBossKills = new RaidProtectedInt[11];
-        private readonly bool[] selectedSkills = new bool[11];
-        private readonly bool[] skillEffects = new bool[11];
+        private readonly RaidProtectedFloat[] skillPowers = new RaidProtectedFloat[RaidSkills.Count];
+        private readonly RaidProtectedFloat[] nextSkillChances = new RaidProtectedFloat[RaidSkills.Count];
+        private readonly RaidProtectedInt[] skillWins = new RaidProtectedInt[RaidSkills.Count];
+        private readonly RaidProtectedInt[] skillBossKills = new RaidProtectedInt[RaidSkills.Count];
+        private readonly bool[] selectedSkills = new bool[RaidSkills.Count];
+        private readonly bool[] skillEffects = new bool[RaidSkills.Count];
         private readonly RaidProtectedInt protectedPoisonAttackSelected = new RaidProtectedInt(0);
         private readonly RaidProtectedInt protectedGoddessMet = new RaidProtectedInt(0);
         private readonly RaidProtectedInt protectedRaidLoadoutLocked = new RaidProtectedInt(0);
@@ -148,7 +148,7 @@ namespace Gluttony.Raid
         public bool SelectActive(RaidTalent skill, bool selected)
         {
             if (RaidLoadoutLocked || !RaidSkills.IsActive(skill) || !HasTalent(skill)) return false;
-            if (selected && !IsActiveSelected(skill) && ActiveSkillCount >= 4) return false;
+            if (selected && !IsActiveSelected(skill) && ActiveSkillCount >= RaidSkills.ActiveLimit) return false;
             selectedSkills[(int)skill] = selected;
             if (!selected) skillEffects[(int)skill] = false;
             return true;
@@ -179,7 +179,7 @@ namespace Gluttony.Raid
             skillPowers[index] = power;
             nextSkillChances[index] = 0.05f;
             skillWins[index] = 0;
-            if (RaidSkills.IsActive(talent) && !RaidLoadoutLocked && ActiveSkillCount < 4) selectedSkills[index] = true;
+            if (RaidSkills.IsActive(talent) && !RaidLoadoutLocked && ActiveSkillCount < RaidSkills.ActiveLimit) selectedSkills[index] = true;
             return true;
         }
         /// <summary>
@@ -493,17 +493,17 @@ namespace Gluttony.Raid
                 appraisal = HasAppraisal, ghoul = IsGhoul, elf = ElfRescued, kingsRing = HasKingsRing, goddess = GoddessMet,
                 satietyActive = SatietyActive, poisonSelected = PoisonAttackSelected
             };
-            d.skillPowers = new float[11];
-            d.chances = new float[11];
-            d.wins = new int[11];
-            d.bossKills = new int[11];
+            d.skillPowers = new float[RaidSkills.Count];
+            d.chances = new float[RaidSkills.Count];
+            d.wins = new int[RaidSkills.Count];
+            d.bossKills = new int[RaidSkills.Count];
             d.selected = (bool[])selectedSkills.Clone();
             d.fractionalStats = 1;
             d.strengthHundredths = protectedAbsorbedStrength.Value;
             d.dexterityHundredths = protectedAbsorbedDexterity.Value;
             d.intellectHundredths = protectedAbsorbedIntellect.Value;
             d.swordStage = SwordStage; d.population = VillagePopulation; d.advancedForm = AdvancedForm;
-            for (int i = 0; i < 11; i++) { d.skillPowers[i] = skillPowers[i]; d.chances[i] = nextSkillChances[i]; d.wins[i] = skillWins[i]; d.bossKills[i] = skillBossKills[i]; }
+            for (int i = 0; i < RaidSkills.Count; i++) { d.skillPowers[i] = skillPowers[i]; d.chances[i] = nextSkillChances[i]; d.wins[i] = skillWins[i]; d.bossKills[i] = skillBossKills[i]; }
             return d;
         }
 
@@ -548,7 +548,7 @@ namespace Gluttony.Raid
             swordStage.Value = d.swordStage == 0 ? 1 : d.swordStage;
             population.Value = d.population;
             advancedForm.Value = d.advancedForm;
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < RaidSkills.Count; i++)
             {
                 skillPowers[i] = d.skillPowers[i];
                 nextSkillChances[i] = d.chances[i];

@@ -254,7 +254,7 @@ namespace Gluttony.Raid
             for (int i = 0; i < 36; i++)
             {
                 int roomIndex = i / 3;
-                if (roomIndex == 10) continue;
+                if (roomIndex == RaidDungeonLayout.BossRoomIndex) continue;
                 var home = Dungeon.ToWorld(Dungeon.Rooms[roomIndex]);
                 // The slot within the room picks the corner: slot 0 goes to x = -3, slots 1 and 2
                 // to x = 3; slot 2 goes to z = -3, the others to z = 3.
@@ -495,7 +495,7 @@ namespace Gluttony.Raid
                 waveRemaining -= dt;
                 // The ring starts at radius 1 and grows to 4.8 over 0.4 seconds, matching the
                 // shockwave hit range.
-                RaidEnemy.SetRingRadius(playerWave, Mathf.Lerp(4.8f, 1, waveRemaining / .4f));
+                RaidEnemy.SetRingRadius(playerWave, Mathf.Lerp(RaidEnemy.ShockwaveRadius, 1, waveRemaining / .4f));
                 if (waveRemaining <= 0) playerWave.gameObject.SetActive(false);
             }
             noticeRemaining -= dt;
@@ -890,7 +890,7 @@ namespace Gluttony.Raid
                 // Hits every living enemy within 4.8 units and in line of sight, and each hit can
                 // lifesteal.
                 if (enemy.Alive && Vector3.Distance(Hero.position,
-                        enemy.transform.position) <= 4.8f && Dungeon.LineClear(Hero.position, enemy.transform.position))
+                        enemy.transform.position) <= RaidEnemy.ShockwaveRadius && Dungeon.LineClear(Hero.position, enemy.transform.position))
                     HealFromStrike(enemy.Hit(Progress.AttackDamage *
                                              Progress.ShockwaveMultiplier, false));
             }

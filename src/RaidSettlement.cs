@@ -191,7 +191,7 @@ namespace Gluttony.Raid
         /// A tent upgrade needs 7 raids, and every other project needs 3. In both cases completion
         /// happens on the return after the target is reached.
         /// </summary>
-        public static int TargetRaids(RaidBuilding b) => b.Kind == RaidBuildingKind.Tent && b.Upgrading ? 7 : 3;
+        public static int TargetRaids(RaidBuilding b) => b.Kind == RaidBuildingKind.Tent && b.Upgrading ? 7 : RequiredRaids;
         /// <summary>
         /// Wood cost: a new tent costs WoodCost and a tent upgrade costs 40. A food block costs 30
         /// to build, then 30 × (level + 1) per upgrade. Example: level 2 costs 90.
@@ -259,7 +259,7 @@ namespace Gluttony.Raid
             int free = HousingCapacity - world.Progress.VillagePopulation;
             // The value is cast to uint before the modulo so a negative random value still gives a
             // remainder in 0..99.
-            if (RecruitmentUnlocked && free > 0 && ((uint)RaidDataGuard.RandomInt() % 100u) < 25u)
+            if (RecruitmentUnlocked && free > 0 && ((uint)RaidDataGuard.RandomInt() % 100u) < RecruitmentChancePercent)
             {
                 int count = Mathf.Min(free, 1 + (int)((uint)RaidDataGuard.RandomInt() % 2u));
                 world.Progress.AddResidents(count, HousingCapacity);

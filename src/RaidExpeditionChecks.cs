@@ -183,12 +183,12 @@ namespace Gluttony.Raid
             // Either a new seed or a different topology counts as a new route. The same layout by
             // chance under a new seed still passes.
             check(expeditions.Begin(expeditions.Offers[0].Id) && (expeditions.Seed != firstSeed || world.Dungeon.TopologyHash != firstTopology), "returning to same location generates new routes");
-            int ritualLocation = expeditions.Offers[0].Id;
-            int ritualRank = expeditions.OfferRanks[0];
+            int offerBeforeAbort = expeditions.Offers[0].Id;
+            int rankBeforeAbort = expeditions.OfferRanks[0];
             // Interacting at the entrance leaves the raid without a boss kill. The offer ids and
             // ranks recorded just above must be unchanged afterwards.
             check(opening.Interact() && opening.AtHome, "entrance exit returns home without killing boss");
-            check(expeditions.Offers[0].Id == ritualLocation && expeditions.OfferRanks[0] == ritualRank, "aborting a raid does not reroll boss ability versions");
+            check(expeditions.Offers[0].Id == offerBeforeAbort && expeditions.OfferRanks[0] == rankBeforeAbort, "aborting a raid does not reroll boss ability versions");
             check(!world.Goddess.Visible, "goddess does not repeat on later home arrivals");
             // All actives are cleared first so the four selections below start from empty slots
             // and can all succeed.

@@ -294,11 +294,11 @@ namespace Gluttony.Raid
             // A trial's dungeon level is at least 10, or at least 25 for tier 2, and never below
             // the last normal raid's level. For example, a last normal level of 18 gives 18 in
             // tier 1 and 25 in tier 2.
-            int location = IsAscensionTrial
+            int dungeonLevel = IsAscensionTrial
                 ? Mathf.Max(TrialTier == 2 ? 25 : 10, lastNormalBalance != null ? lastNormalBalance.DungeonLevel : 10)
                 : OfferLevels[OfferIndex(Current)];
             Balance = RaidBalance.Evaluate(world.Progress, Current, PaceCorrection,
-                Mathf.Max(CurrentRank, CurrentWaveRank), IsAscensionTrial, location);
+                Mathf.Max(CurrentRank, CurrentWaveRank), IsAscensionTrial, dungeonLevel);
             if (IsAscensionTrial)
             {
                 // A trial boss has double the last normal boss's health and damage. With no normal

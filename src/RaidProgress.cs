@@ -251,7 +251,7 @@ namespace Gluttony.Raid
         /// <summary>
         /// With dexterity 60, the dodge chance is 60 / 600 = 0.1. The chance is clamped to 0..1.
         /// </summary>
-        public float DodgeChance => Mathf.Clamp01(Dexterity / PeacefulPeriodSeconds);
+        public float DodgeChance => Mathf.Clamp01(Dexterity / 600f);
         public float AttackSpeed => BaseAttackSpeed + Mathf.Max(0f, Dexterity) + Mathf.RoundToInt(EffectiveSkillPower(RaidTalent.Haste));
         /// <summary>
         /// The base speed of 30 gives 1.2 attacks per second, which is an interval of about 0.83

@@ -1,5 +1,4 @@
 using System.Collections;
-using Gluttony.Raid;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

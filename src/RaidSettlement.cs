@@ -179,9 +179,9 @@ namespace Gluttony.Raid
         public bool Managing { get; private set; }
         public bool BlocksControls => Managing || Selecting;
         public int Food { get => food.Value; private set => food.Value = value; }
-        public int WoodWorkers => (int)woodJobs;
-        public int StoneWorkers => (int)stoneJobs;
-        public int FoodWorkers => (int)foodJobs;
+        public int WoodWorkers => woodJobs.Value;
+        public int StoneWorkers => stoneJobs.Value;
+        public int FoodWorkers => foodJobs.Value;
         public int FreeWorkers => Mathf.Max(0, world.Progress.VillagePopulation - WoodWorkers - StoneWorkers - FoodWorkers);
         public int HousingCapacity { get { int result = 0; foreach (var b in buildings) if (b.Kind == RaidBuildingKind.Tent && b.Level > 0) result += b.Level == 1 ? 5 : 10; return result; } }
         public bool HasLargeTent { get { foreach (var b in buildings) if (b.Kind == RaidBuildingKind.Tent && b.Level >= 2) return true; return false; } }
